@@ -1,0 +1,10 @@
+using System;
+using System.Windows.Forms;
+
+static class Program {
+    [STAThread]
+    static void Main() {
+        Application.EnableVisualStyles();
+        Application.Run(new SupportForm());
+    }
+}
