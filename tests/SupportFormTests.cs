@@ -49,9 +49,8 @@ public sealed class SupportFormTests : IDisposable {
 
     [Fact]
     public void ConsentWithASpacedCodeStartsTheEngineWithThePeerAndGrant() {
-        string code = NewSession();
         Open();
-        string[] session = Consent(code.Substring(0, 4) + " " + code.Substring(4));
+        string[] session = Consent();
         Assert.False(ConsentButton.Enabled);
         Assert.True(WithdrawButton.Enabled);
         WaitFor(() => EngineProcess(session) != 0);
@@ -76,46 +75,43 @@ public sealed class SupportFormTests : IDisposable {
             if (run == 1) File.Delete(archive);
             Code.Text = NewSession(); ConsentButton.PerformClick();
             WaitFor(() => Status == "Nie udało się rozpakować silnika zdalnego pulpitu." && ConsentButton.Enabled);
-            Assert.Equal("ended", Phase(Logged("/consent")[1]));
+            Assert.Equal("ended", Phase(Logged("/consent")[2]));
         }
     }
 
     [Fact]
     public void WithdrawEndsTheSessionAndTheEngine() {
-        string code = NewSession();
         Open();
-        string[] session = Consent(code);
+        string[] session = Consent();
         WithdrawButton.PerformClick();
         WaitFor(() => Status == "Zgoda została cofnięta." && ConsentButton.Enabled);
-        Assert.Equal("ended", Phase(session[1]));
+        Assert.Equal("ended", Phase(session[2]));
         WaitFor(() => EngineProcess(session) == 0);
     }
 
     [Fact]
     public void PollingFollowsThePhaseAndWithdrawsWhenTheEngineEnds() {
-        string code = NewSession();
         Open();
-        string[] session = Consent(code);
-        Technician("/phase", "{\"code\":\"" + code + "\",\"phase\":\"active\"}");
+        string[] session = Consent();
+        Technician("/phase", "{\"code\":\"" + session[0] + "\",\"phase\":\"active\"}");
         WaitFor(() => Status == "Połączenie zestawione. Możesz zakończyć pomoc.");
-        Technician("/phase", "{\"code\":\"" + code + "\",\"phase\":\"ended\"}");
+        Technician("/phase", "{\"code\":\"" + session[0] + "\",\"phase\":\"ended\"}");
         WaitFor(() => Status == "Sesja wygasła albo połączenie zostało zakończone." && ConsentButton.Enabled);
         WaitFor(() => EngineProcess(session) == 0);
-        session = Consent(NewSession());
+        session = Consent();
         Process.GetProcessById(EngineProcess(session)).Kill();
         WaitFor(() => Status == "Zgoda została cofnięta." && ConsentButton.Enabled);
-        Assert.Equal("ended", Phase(session[1]));
+        Assert.Equal("ended", Phase(session[2]));
     }
 
     [Fact]
     public void ClosingWithConsentWithdrawsBeforeTheWindowCloses() {
-        string code = NewSession();
         Open();
-        string[] session = Consent(code);
+        string[] session = Consent();
         form.Close();
         Assert.False(form.IsDisposed);
         WaitFor(() => form.IsDisposed);
-        Assert.Equal("ended", Phase(session[1]));
+        Assert.Equal("ended", Phase(session[2]));
     }
 
     void Open() {
@@ -125,9 +121,9 @@ public sealed class SupportFormTests : IDisposable {
         WaitFor(() => form.Visible);
     }
 
-    // Types the code, consents and answers the peer id and grant that the server gave.
-    string[] Consent(string code) {
-        Code.Text = code; ConsentButton.PerformClick();
+    // Types a new session's code with a space in the middle, consents and answers the code, peer id and grant.
+    string[] Consent() {
+        Code.Text = NewSession().Insert(4, " "); ConsentButton.PerformClick();
         WaitFor(() => Status == "Zgoda przyjęta. Czekam na serwisanta." && WithdrawButton.Enabled);
         return Logged("/consent");
     }
@@ -138,12 +134,12 @@ public sealed class SupportFormTests : IDisposable {
     Button WithdrawButton { get { return (Button)Row(4).Controls[1]; } }
     string Status { get { return Row(5).Text; } }
 
-    // The last line the server stand-in printed with the text, and for a consent the peer id and grant it gave.
+    // The last line the server stand-in printed with the text, and for a consent the code, peer id and grant.
     string[] Logged(string text) {
         lock (log) {
             string line = log.LastOrDefault(entry => entry.Contains(text));
-            Match grant = Regex.Match(line ?? "", "\"receiverGrant\":\"(\\w+)\",\"peerId\":\"(\\w+)\"");
-            return line == null ? null : new[] { grant.Groups[2].Value, grant.Groups[1].Value };
+            Match given = Regex.Match(line ?? "", "\"code\":\"(\\d+)\".*\"receiverGrant\":\"(\\w+)\",\"peerId\":\"(\\w+)\"");
+            return line == null ? null : new[] { given.Groups[1].Value, given.Groups[3].Value, given.Groups[2].Value };
         }
     }
 
@@ -158,7 +154,7 @@ public sealed class SupportFormTests : IDisposable {
         foreach (string folder in Directory.GetDirectories("/proc")) {
             int id;
             try {
-                if (int.TryParse(Path.GetFileName(folder), out id) && File.ReadAllText(folder + "/cmdline").Contains("engine.exe\0" + session[0] + "\0" + session[1] + "\0"))
+                if (int.TryParse(Path.GetFileName(folder), out id) && File.ReadAllText(folder + "/cmdline").Contains("engine.exe\0" + session[1] + "\0" + session[2] + "\0"))
                     return id;
             }
             catch (IOException) { }
