@@ -116,7 +116,6 @@ sealed class SupportForm : Form {
                 if (route == "/status" && response.StatusCode == HttpStatusCode.Forbidden)
                     return new Dictionary<string, object> { { "phase", "ended" } };
                 if (!response.IsSuccessStatusCode) throw new InvalidOperationException("Serwer pomocy zwrócił błąd HTTP " + (int)response.StatusCode + ".");
-                response.EnsureSuccessStatusCode();
                 string body = await response.Content.ReadAsStringAsync();
                 return json.Deserialize<Dictionary<string, object>>(body);
             }
