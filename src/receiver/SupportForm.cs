@@ -167,9 +167,9 @@ sealed class SupportForm : Form {
     }
     async Task LaunchEngine(Dictionary<string, object> result, string grantKey, Func<Task> revoke) {
         try { StartEngine(result, grantKey); }
-        catch (InvalidOperationException e) {
+        catch (InvalidOperationException) {
             try { await revoke(); } catch (HttpRequestException) { } catch (TaskCanceledException) { }
-            throw e;
+            throw;
         }
     }
     void StartEngine(Dictionary<string, object> result, string grantKey) {
